@@ -1092,6 +1092,25 @@ namespace Janus.Crestron.Arcam.SA30Series
             Poll();
         }
 
+        /// <summary>
+        /// Opens the link of the connection created last; Protocol.doConnect calls it.
+        /// </summary>
+        public void Connect()
+        {
+            _msgHandlerNew.OpenComms();
+        }
+
+        public void Disconnect()
+        {
+            _msgHandlerNew.CloseComms();
+        }
+
+        public void Reconnect()
+        {
+            _msgHandlerNew.CloseComms();
+            _msgHandlerNew.OpenComms();
+        }
+
         // Validate IPv4 address
         private bool validateIPv4Address(string address)
         {

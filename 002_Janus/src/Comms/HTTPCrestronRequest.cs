@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Janus.Debug;
-using Janus.Util;
+using Janus.Utils;
 using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms

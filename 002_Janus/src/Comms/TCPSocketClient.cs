@@ -10,7 +10,7 @@ namespace Janus.Comms
 	/// TCP client wrapper. Initialise must be called before Connect, and the TCPClient is created
 	/// lazily on the first connect.
 	/// </summary>
-	sealed class TCPSocketClient : Socket, SocketClient, CommsInterface
+	class TCPSocketClient : Socket, SocketClient, CommsInterface
 	{
 		static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug( typeof(TCPSocketClient).FullName );
 
@@ -50,7 +50,7 @@ namespace Janus.Comms
 			{
 				// Reads the live client status, so it is false before the first connect and after
 				// a drop.
-				return _client != null && _client.ClientStatus == Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED;
+				return _client != null && _client.ClientStatus == global::Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED;
 			}
 		}
 
@@ -113,7 +113,7 @@ namespace Janus.Comms
 			// ignored.
 			if (_client == null)
 			{
-				_client = new TCPClient(host, port, bufferSize);
+				_client = NewClient(host, port, bufferSize);
 
 				_client.SocketStatusChange += new TCPClientSocketStatusChangeEventHandler(_onCrestronSocketChange);
 
@@ -123,6 +123,14 @@ namespace Janus.Comms
 			{
 				_client.ConnectToServerAsync((t) => { });
 			}
+		}
+
+		/// <summary>
+		/// Makes the client that ConnectTo connects; SSLSocketClient makes a TLS one.
+		/// </summary>
+		protected virtual TCPClient NewClient(string host, int port, int bufferSize)
+		{
+			return new TCPClient(host, port, bufferSize);
 		}
 
 		public override void ConnectTo(string host, int port)

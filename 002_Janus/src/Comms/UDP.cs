@@ -33,7 +33,7 @@ namespace Janus.Comms
 		{
 			get
 			{
-				return _client != null && _client.ServerStatus == Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED;
+				return _client != null && _client.ServerStatus == global::Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED;
 			}
 		}
 

@@ -5,7 +5,6 @@ using Janus.Timer;
 using System.Collections.Concurrent;
 
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronLogger;
 
 using Janus.Debug;
 

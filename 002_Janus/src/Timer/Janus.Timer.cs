@@ -1,6 +1,5 @@
 using System.Threading;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronLogger;
 
 namespace Janus.Timer
 {

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Crestron.SimplSharp;
-using Crestron.SimplSharpPro;
-using Crestron.SimplSharpPro.CrestronThread;
-using Crestron.SimplSharpPro.Diagnostics;
-using Crestron.SimplSharpPro.DeviceSupport;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.DeviceTypes;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
-using Crestron.RAD.Common.Transport;
 using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.Interfaces.ExtensionDevice;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;

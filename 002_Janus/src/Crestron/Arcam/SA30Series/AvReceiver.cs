@@ -4,13 +4,10 @@ namespace Janus.Crestron.Arcam.SA30Series
 
 	using global::Crestron.RAD.Common.Enums;
 	using global::Crestron.RAD.Common.BasicDriver;
-	using DA = global::Crestron.RAD.Common.Attributes.DeviceAttributes;
 	using global::Crestron.RAD.DeviceTypes.RADAVReceiver;
-	using global::Crestron.RAD.Common.Transport;
 	using global::Crestron.RAD.Common.Interfaces;
 	using global::Crestron.RAD.Common;
 	using global::Crestron.SimplSharp;
-	using CS = global::Crestron.RAD.ProTransportPlugInLoader.CommunicationSettings;
 
 	/// <summary>
 	/// Connect, Disconnect and Reconnect cast ReceiverProtocol to Protocol, so a derived driver

@@ -1,7 +1,6 @@
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.DeviceTypes.RADAVReceiver;
-using DA = Crestron.RAD.Common.Attributes.DeviceAttributes;
 namespace Crestron.RAD.Drivers.AVReceivers
 {
 	
