@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Janus.Crestron.Arcam.SA30Series;
@@ -241,23 +240,15 @@ namespace Tests
         [Fact]
         public void DebugConsoleTurnsLoggingOn()
         {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
+            using SimplHost host = new SimplHost();
+            AVRCS avrcs = host.Avrcs;
+            Assert.Contains("Debugging has been enabled", Wait.Printed(() => avrcs.ConsoleCommand("debug on")));
+            Assert.Equal("debug level off\n", Wait.Printed(() =>
             {
-                AVRCS avrcs = new AVRCS();
-                avrcs.ConsoleCommand("debug on");
-                Assert.Contains("Debugging has been enabled", output.ToString());
                 avrcs.ConsoleCommand("debug off");
-                avrcs.ConsoleCommand("debug on");
-                avrcs.ConsoleCommand("debug e");
-                Assert.Equal(2, output.ToString().Split("Debugging has been enabled").Length - 1);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+                avrcs.fnSetVolume(1, 10);
+            }));
+            avrcs.ConsoleCommand("debug e");
         }
 
         [Fact]

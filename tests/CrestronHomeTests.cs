@@ -70,6 +70,8 @@ namespace Tests
                     receiver.SetUserAttribute("Max Volume", "15");
                     receiver.SetUserAttribute("Max Volume", "");
                     Assert.Equal(95u, receiver.ReceiverProtocol.MaxVolume);
+                    Assert.Contains("Debugging has been enabled", Wait.Printed(() => receiver.SetUserAttribute("Support", "debug on")));
+                    receiver.SetUserAttribute("Support", "debug e");
                     receiver.SetVolume(50);
                     Wait.For(() => amp[1, 0x0D][0] == 48);
 

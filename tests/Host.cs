@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using ArcamSA30;
@@ -73,6 +74,25 @@ namespace Tests
 
     internal static class Wait
     {
+        /// <summary>
+        /// Returns what the action printed on the console.
+        /// </summary>
+        public static string Printed(Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
         public static void For(Func<bool> condition, int ms = 10000, string what = "condition")
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);

@@ -568,7 +568,7 @@ namespace Janus.Comms
                                         this.secondaryBuffer[posInSecondaryBuffer] = this.RXBuffer[x];
                                         if (isMasked)
                                         {
-                                            this.secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[ctr] ^ MaskBytes[ctr % 4]);
+                                            this.secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[posInSecondaryBuffer] ^ MaskBytes[ctr % 4]);
                                         }
                                         ++x;
                                         ++posInSecondaryBuffer;
