@@ -14,7 +14,7 @@ namespace Crestron.SimplSharp.CrestronSockets
     public enum SocketStatus
     {
         SOCKET_STATUS_NO_CONNECT, SOCKET_STATUS_WAITING, SOCKET_STATUS_CONNECTED,
-        SOCKET_STATUS_CONNECT_FAILED, SOCKET_STATUS_BROKEN_REMOTE, SOCKET_STATUS_BROKEN_LOCALLY,
+        SOCKET_STATUS_CONNECT_FAILED, SOCKET_STATUS_BROKEN_REMOTE,
     }
 
     /// <summary>Result of a socket call. SOCKET_INVALID_STATE: the UDP socket could not be set up.</summary>
@@ -230,14 +230,14 @@ namespace Crestron.SimplSharp.CrestronSockets
         public SocketStatus ServerStatus { get; private set; } = SocketStatus.SOCKET_STATUS_NO_CONNECT;
         /// <summary>Local port and peer port.</summary>
         public int PortNumber { get; }
-        /// <summary>Peer address to send to and accept datagrams from.</summary>
+        /// <summary>Peer address to send to.</summary>
         public string AddressToAcceptConnectionFrom { get; }
         /// <summary>Source address of the last datagram received.</summary>
         public string IPAddressLastMessageReceivedFrom { get; private set; } = "";
         /// <summary>Receive buffer; each datagram is stored at the start.</summary>
         public byte[] IncomingDataBuffer { get; }
 
-        /// <summary>Resolves the peer and binds 0.0.0.0:port with SO_REUSEADDR.</summary>
+        /// <summary>Binds 0.0.0.0:port with SO_REUSEADDR.</summary>
         public SocketErrorCodes EnableUDPServer()
         {
             lock (_lock)
@@ -246,10 +246,7 @@ namespace Crestron.SimplSharp.CrestronSockets
                 Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 try
                 {
-                    string h = AddressToAcceptConnectionFrom;
-                    IPAddress ip = IPAddress.TryParse(h, out IPAddress parsed) ? parsed : Array.Find(Dns.GetHostAddresses(h), a => a.AddressFamily == AddressFamily.InterNetwork);
-                    _peer = new IPEndPoint(ip, PortNumber);
-                    s.EnableBroadcast = true;
+                    _peer = new IPEndPoint(IPAddress.Parse(AddressToAcceptConnectionFrom), PortNumber);
                     s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     s.Bind(new IPEndPoint(IPAddress.Any, PortNumber));
                 }
@@ -274,7 +271,7 @@ namespace Crestron.SimplSharp.CrestronSockets
             return SocketErrorCodes.SOCKET_OK;
         }
 
-        /// <summary>Arms one background receive of a datagram from the peer into IncomingDataBuffer.</summary>
+        /// <summary>Arms one background receive of a datagram into IncomingDataBuffer.</summary>
         public SocketErrorCodes ReceiveDataAsync(UDPServerReceiveCallback callback)
         {
             Socket s;
@@ -287,21 +284,12 @@ namespace Crestron.SimplSharp.CrestronSockets
             }
             Task.Run(async () =>
             {
-                int n = 0;
+                int n;
                 try
                 {
-                    while (true)
-                    {
-                        SocketReceiveFromResult r = await s.ReceiveFromAsync(new ArraySegment<byte>(IncomingDataBuffer), SocketFlags.None, new IPEndPoint(IPAddress.Any, 0)).ConfigureAwait(false);
-                        IPAddress from = ((IPEndPoint)r.RemoteEndPoint).Address;
-                        bool any = _peer.Address.Equals(IPAddress.Any) || _peer.Address.Equals(IPAddress.Broadcast);
-                        if (any || from.Equals(_peer.Address))
-                        {
-                            IPAddressLastMessageReceivedFrom = from.ToString();
-                            n = r.ReceivedBytes;
-                            break;
-                        }
-                    }
+                    SocketReceiveFromResult r = await s.ReceiveFromAsync(new ArraySegment<byte>(IncomingDataBuffer), SocketFlags.None, new IPEndPoint(IPAddress.Any, 0)).ConfigureAwait(false);
+                    IPAddressLastMessageReceivedFrom = ((IPEndPoint)r.RemoteEndPoint).Address.ToString();
+                    n = r.ReceivedBytes;
                 }
                 catch (Exception) { n = 0; }
                 lock (_lock) { if (gen != _generation) { return; } }   // disabled meanwhile

@@ -18,8 +18,7 @@ namespace Crestron.RAD.Common.Enums
 
     public enum OperationResultCode
     {
-        Success,
-        Error
+        Success
     }
 }
 

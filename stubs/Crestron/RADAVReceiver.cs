@@ -91,12 +91,7 @@ namespace Crestron.RAD.Common.BasicDriver
     {
         public ValidatedRxData(bool ready, string data)
         {
-            Ready = ready;
-            Data = data;
         }
-
-        public bool Ready { get; private set; }
-        public string Data { get; private set; }
     }
 
     /// <summary>
