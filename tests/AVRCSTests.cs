@@ -124,6 +124,11 @@ namespace Tests
             using (SimplHost host = new SimplHost().Connect())
             {
                 host.WaitJoin("D37", "1");
+                // An explicit ON, then TOGGLE before the next poll, unmutes.
+                host.Avrcs.fnMute(1, "ZONE 1 MUTE ON");
+                host.Avrcs.fnMute(1, "ZONE 1 MUTE TOGGLE");
+                Assert.Equal("1", host.Joins["D37"]);
+                Wait.For(() => host.Sent(0x08, 0x10) == 2 && host.AmpValue(0x0E) == 0x01);
                 host.Avrcs.fnMute(1, "ZONE 1 MUTE TOGGLE");
                 Assert.Equal("1", host.Joins["D36"]);
                 Wait.For(() => host.AmpValue(0x0E) == 0x00);

@@ -599,11 +599,13 @@ namespace Janus.Crestron.Arcam.SA30Series
 
             if (rc5Command == "ZONE 1 MUTE ON")
             {
+                _z1MuteState = true;
                 DigitalOutCallbackFn((ushort)DigitalJoin.ZONE1_MUTE_IS_ON, 1);
                 DigitalOutCallbackFn((ushort)DigitalJoin.ZONE1_MUTE_IS_OFF, 0);
             }
             else if (rc5Command == "ZONE 1 MUTE OFF")
             {
+                _z1MuteState = false;
                 DigitalOutCallbackFn((ushort)DigitalJoin.ZONE1_MUTE_IS_ON, 0);
                 DigitalOutCallbackFn((ushort)DigitalJoin.ZONE1_MUTE_IS_OFF, 1);
             }
