@@ -170,6 +170,9 @@ namespace Tests
                 host.WaitJoin("A5", "12");
                 host.Avrcs.fnSetBalance(10);
                 Assert.Equal("-2", host.Joins["S23"]);
+                // A5 comes back once the reply is handled; fnBalanceInc is ignored until then.
+                host.Joins.TryRemove("A5", out _);
+                host.WaitJoin("A5", "10");
                 Wait.For(() => host.AmpValue(0x3B) == 0x82);
                 host.Avrcs.fnBalanceInc("UP");
                 Wait.For(() => host.AmpValue(0x3B) == 0x81);
