@@ -135,6 +135,8 @@ namespace Tests
                 host.Avrcs.fnMute(1, "ZONE 1 MUTE OFF");
                 Assert.Equal("1", host.Joins["D37"]);
                 Wait.For(() => host.AmpValue(0x0E) == 0x01);
+                host.Avrcs.fnMute(2, "ZONE 2 MUTE TOGGLE");
+                Wait.For(() => host.Amp[2, 0x0E][0] == 0x00);
             }
         }
 

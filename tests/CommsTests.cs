@@ -39,10 +39,13 @@ namespace Tests
 
             public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
-            public void Accept(bool tls)
+            /// <summary>
+            /// Takes the next connection and reads its upgrade request; answers it if upgrade.
+            /// </summary>
+            public void Accept(bool tls, bool upgrade = true)
             {
+                Upgrade = "";
                 _stream = _listener.AcceptTcpClient().GetStream();
-                _listener.Stop();
                 if (tls)
                 {
                     SslStream ssl = new SslStream(_stream);
@@ -53,7 +56,15 @@ namespace Tests
                 {
                     Upgrade += (char)_stream.ReadByte();
                 }
-                Write(ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n"));
+                if (upgrade)
+                {
+                    Write(ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n"));
+                }
+            }
+
+            public void Drop()
+            {
+                _stream.Dispose();
             }
 
             public void Write(params byte[] bytes)
@@ -133,6 +144,41 @@ namespace Tests
             Wait.For(() => connected == false);
         }
 
+        /// <summary>
+        /// A link lost before or after the upgrade, with nobody on onConnectionStatusChanged, is
+        /// connected again with one set of handlers: a frame in is raised once.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WebSocketConnectsAgainAfterALoss(bool upgraded)
+        {
+            WebSocketPeer peer = new WebSocketPeer();
+            WebSocket socket = new WebSocket();
+            ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+            int connected = 0, disconnected = 0;
+            socket.DataRX += (s, data) => received.Enqueue(ASCII.GetString(data));
+            socket.SocketStatusChange += (s, state) =>
+            {
+                if (state == Janus.Comms.Socket.J_SocketStatus.CONNECTED) connected++; else disconnected++;
+            };
+            socket.Initialise("127.0.0.1", peer.Port, 4096, "/chat");
+            socket.Connect();
+            peer.Accept(false, upgraded);
+            Wait.For(() => connected == (upgraded ? 1 : 0));
+            peer.Drop();
+            Wait.For(() => disconnected > 0);
+            System.Threading.Thread.Sleep(100);
+
+            socket.Connect();
+            peer.Accept(false);
+            Wait.For(() => connected == (upgraded ? 2 : 1));
+            peer.Write(0x81, 2, (byte)'h', (byte)'i');
+            Wait.For(() => received.Count > 0);
+            System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { "hi" }, received.ToArray());
+        }
+
         [Fact]
         public void UdpSendsAndReceivesDatagrams()
         {
@@ -156,6 +202,31 @@ namespace Tests
                 Wait.For(() => received.Contains("pong"));
                 udp.Dispose();
             }
+        }
+
+        /// <summary>
+        /// A port held by another socket is not reported connected; connecting again frees the
+        /// port the last server held.
+        /// </summary>
+        [Fact]
+        public void UdpReportsABusyPortAndFreesThePortOnReconnect()
+        {
+            UDP udp = new UDP();
+            int connected = 0;
+            udp.SocketStatusChange += (s, state) => connected += state == Janus.Comms.Socket.J_SocketStatus.CONNECTED ? 1 : 0;
+            int port;
+            using (UdpClient busy = new UdpClient(0))
+            {
+                port = ((IPEndPoint)busy.Client.LocalEndPoint).Port;
+                udp.ConnectTo("127.0.0.1", port);
+                Assert.Equal(0, connected);
+            }
+
+            udp.ConnectTo("127.0.0.1", port);
+            udp.ConnectTo("127.0.0.1", port);
+            Assert.Equal(2, connected);
+            udp.Disconnect();
+            new UdpClient(port).Dispose();
         }
 
         /// <summary>

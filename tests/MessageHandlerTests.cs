@@ -39,6 +39,11 @@ namespace Tests
         /// </summary>
         private class EchoHandler : MessageHandler
         {
+            public EchoHandler(int echoTimeout = 0)
+            {
+                ECHO_CHAR_CONNECTION_TIMEOUT = echoTimeout;
+            }
+
             protected override string OnHandleInput(string inputBuffer, MessageItem lastSent, out bool more, out bool async)
             {
                 more = false;
@@ -117,6 +122,20 @@ namespace Tests
             _port.SimplRxSerialMessage("A");
             _port.SimplRxSerialMessage("B");
             Assert.Equal(new[] { "A", "B", "C" }, _sent.ToArray());
+            handler.Dispose();
+        }
+
+        [Fact]
+        public void CharacterSpacingResendsAnUnechoedCharacterWhileTheRetriesLast()
+        {
+            MessageHandler handler = new EchoHandler(50);
+            _port.SerialTxDelegate = text => _sent.Enqueue(text.ToString());
+            handler.Initialize(_port, true, true);
+            handler.OpenComms();
+            handler.AddMessage(Item("ABC", 5000, 2));
+            Wait.For(() => _sent.Count == 3);
+            Thread.Sleep(300);
+            Assert.Equal(new[] { "A", "A", "A" }, _sent.ToArray());
             handler.Dispose();
         }
     }

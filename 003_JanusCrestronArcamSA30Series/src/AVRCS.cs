@@ -37,6 +37,8 @@ namespace Janus.Crestron.Arcam.SA30Series
             { "VOLUME DOWN", "\x10\x11" },
             { "ZONE 1 MUTE ON", "\x10\x1A" },
             { "ZONE 1 MUTE OFF", "\x10\x78" },
+            { "ZONE 2 MUTE ON", "\x10\x1A" },
+            { "ZONE 2 MUTE OFF", "\x10\x78" },
             { "PLAY", "\x10\x35" },
             { "PAUSE", "\x10\x30" },
             { "STOP", "\x10\x36" },
@@ -1132,6 +1134,9 @@ namespace Janus.Crestron.Arcam.SA30Series
         {
             if (disposed == false)
             {
+                _zone1SourceTimer.Stop();
+                _netPollTimer.Stop();
+
                 if (_msgHandlerNew != null)
                 {
                     _msgHandlerNew.CloseComms();

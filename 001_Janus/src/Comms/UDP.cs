@@ -74,13 +74,20 @@ namespace Janus.Comms {
         }
 
 		/// <summary>
-		/// Each call makes a new server without disposing the previous one.
+		/// Each call makes a new server, disposing the previous one first.
 		/// </summary>
 		public override void ConnectTo(string host, int port, int bufferSize)
 		{
 			DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+			if (_client != null) {
+				_client.Dispose ();
+			}
 			_client = new global::Crestron.SimplSharp.CrestronSockets.UDPServer(host, port, bufferSize);
-          _client.EnableUDPServer();
+			global::Crestron.SimplSharp.CrestronSockets.SocketErrorCodes result = _client.EnableUDPServer();
+			if (result != global::Crestron.SimplSharp.CrestronSockets.SocketErrorCodes.SOCKET_OK) {
+				DBG.e ("UDP Error: " + result.ToString ());
+				return;
+			}
             
             _client.ReceiveDataAsync(_onCrestronSocketReceive);
 

@@ -81,9 +81,18 @@ namespace Janus.Comms
 		{
 			DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
-			// Each call replaces the previous server without disposing it.
+			// Each call replaces the previous server, which is disposed first.
+			if (_client != null)
+			{
+				_client.Dispose();
+			}
 			_client = new UDPServer(host, port, bufferSize);
-			_client.EnableUDPServer();
+			SocketErrorCodes result = _client.EnableUDPServer();
+			if (result != SocketErrorCodes.SOCKET_OK)
+			{
+				DBG.e("UDP Error: " + result.ToString());
+				return;
+			}
 			_client.ReceiveDataAsync(_onCrestronSocketReceive);
 
 			Raise_SocketStatusChange(this, Socket.J_SocketStatus.CONNECTED);

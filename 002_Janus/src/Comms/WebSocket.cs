@@ -222,15 +222,15 @@ namespace Janus.Comms
             else
             {
                 Raise_SocketStatusChange(this, clientSocketStatus);
-                if (null != onConnectionStatusChanged)
+                if (J_SocketStatus.NOT_CONNECTED == clientSocketStatus)
                 {
-                    if (J_SocketStatus.NOT_CONNECTED == clientSocketStatus)
+                    if (null != onConnectionStatusChanged)
                     {
                         onConnectionStatusChanged(false);
-                        TcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
-                        TcpClient.DataRX -= new J_SocketRXEventHandler(pre_negotiated_RX);
-                        TcpClient.DataTX -= new J_SocketTXEventHandler(pre_negotiated_TX);
                     }
+                    TcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
+                    TcpClient.DataRX -= new J_SocketRXEventHandler(pre_negotiated_RX);
+                    TcpClient.DataTX -= new J_SocketTXEventHandler(pre_negotiated_TX);
                 }
             }
         }
@@ -272,6 +272,10 @@ namespace Janus.Comms
                 else
                 {
                     //Invalid response code!
+                    TcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
+                    TcpClient.DataRX -= new J_SocketRXEventHandler(pre_negotiated_RX);
+                    TcpClient.DataTX -= new J_SocketTXEventHandler(pre_negotiated_TX);
+                    TcpClient.Disconnect();
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
                     if (null != onConnectionStatusChanged)
                     {
@@ -289,17 +293,19 @@ namespace Janus.Comms
 
         /// <summary>
         /// After the upgrade: on loss, detach every handler of both phases so the next ConnectTo
-        /// starts clean. Detaching happens only when someone is subscribed to
-        /// onConnectionStatusChanged.
+        /// starts clean.
         /// </summary>
         private void ConnectionChange(Socket j_Socket, Socket.J_SocketStatus clientSocketStatus)
         {
             DBG.d("ConnectionChange: " + clientSocketStatus);
 
             Raise_SocketStatusChange(this, clientSocketStatus);
-            if (null != onConnectionStatusChanged && J_SocketStatus.NOT_CONNECTED == clientSocketStatus)
+            if (J_SocketStatus.NOT_CONNECTED == clientSocketStatus)
             {
-                onConnectionStatusChanged(false);
+                if (null != onConnectionStatusChanged)
+                {
+                    onConnectionStatusChanged(false);
+                }
                 TcpClient.DataRX -= new J_SocketRXEventHandler(RX);
                 TcpClient.DataTX -= new J_SocketTXEventHandler(TX);
                 TcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(ConnectionChange);
@@ -582,7 +588,12 @@ namespace Janus.Comms
                                 OutputBuffer = new byte[0];
                                 break;
                             case 0x09:
-                                //Ping
+                                //Ping: the pong carries the ping's payload
+                                OutputBuffer = new byte[payloadLength];
+                                for (int p = 0; p < payloadLength; ++p)
+                                {
+                                    OutputBuffer[p] = (byte)(RXBuffer[payloadOffset + p] ^ MaskBytes[p % 4]);
+                                }
                                 byte[] PingData = ToWebSocketPacket(OutputBuffer);
                                 PingData[0] = 0x8A;
                                 TcpClient.SendDataASync(PingData);

@@ -52,6 +52,8 @@ namespace Janus.MessageHandler
             Initialize();
             if (null != _comms)
             {
+                _comms.onConnectionStatusChanged -= new ConnectionStatusChangedEventHandler(OnConnectionStatusChanged);
+                _comms.onReceivedFromNetwork -= new ReceivedFromNetworkEventHandler(OnReceivedFromNetwork);
                 _comms.Disconnect();
             }
             _comms = comms;
@@ -170,6 +172,7 @@ namespace Janus.MessageHandler
         {
             if (!connected)
             {
+                StopEchoTimer();
                 MessageItem lastSent = _currentMessage;
                 bool retryLastSent;
                 var newInputBuffer = OnHandleInputOnClose(_inputBuffer, lastSent, out retryLastSent);
@@ -313,11 +316,15 @@ namespace Janus.MessageHandler
         }
 
         /// <summary>
-        /// No echo arrived in time, so the same character is sent again and the timer restarted;
-        /// this repeats with no retry limit.
+        /// No echo arrived in time, so the same character is sent again and the timer restarted,
+        /// while the message's retries last.
         /// </summary>
         private void EchoTimeOut(AsyncTimer firedBy)
         {
+            if (_spacedRetry-- <= 0)
+            {
+                return;
+            }
             //We know we have a character that needs resend... until we get the echo..
             StartEchoTimer();
             Byte[] bData = ENCODING.GetBytes(_spacedChar.ToString().ToCharArray());
