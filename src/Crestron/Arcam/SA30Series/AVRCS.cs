@@ -302,9 +302,9 @@ namespace Janus.Crestron.Arcam.SA30Series
         {
             int priority = (_pollState == 0) ? 0 : -1;
 
-            if (limitPoll != 2)
+            if (limitPoll != (int)PollMode.EXTENSION)
             {
-                if (limitPoll == 1)
+                if (limitPoll == (int)PollMode.HOME)
                 {
                     if (_pollState == 0 || _pollState % 6 == 0) queueCommand(1, "\x1D", "\xf0", "REQUEST_CURRENT_SOURCE_ZONE1", priority);
                     if (_pollState == 0 || _pollState % 6 == 1) queueCommand(1, "\x0D", "\xf0", "REQUEST_VOLUME_ZONE1", priority);
@@ -807,7 +807,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             }
 
             // set a timer to start queuing net poll requests.
-            if (sendPoll && limitPoll == 0)
+            if (sendPoll && limitPoll == (int)PollMode.FULL)
             {
                 if (_zone1CurrentSource.Contains("NET") || _zone2CurrentSource.Contains("NET"))
                 {

@@ -110,7 +110,7 @@ namespace Janus.Crestron.Arcam.SA30Series {
 			setEqModes();
 			UpdateEqModes(eqModes);
 
-			_instance.limitPoll = 2;
+			_instance.limitPoll = (int)AVRCS.PollMode.EXTENSION;
 			_instance.CreateTCPConnection(ipAddress.ToString(), 50000);
 			
 			base.Commit();
@@ -181,7 +181,7 @@ namespace Janus.Crestron.Arcam.SA30Series {
 		/// </summary>
 		private void digitalFeedbackProc(ushort type, ushort value) {
 			switch (type) {
-			case 1:
+			case (ushort)AVRCS.DigitalJoin.CONNECTED:
 				if (value == 1) {
 					this.Connected = true;
 				} else {
@@ -196,7 +196,7 @@ namespace Janus.Crestron.Arcam.SA30Series {
 		/// </summary>
 		private void analogFeedbackProc(ushort type, ushort value) {
 			switch (type) {
-			case 10:
+			case (ushort)AVRCS.AnalogJoin.ROOM_EQ_MODE:
 				DBG.d("analogFeedbackProc :: Room EQ");
 				_updateEqLabel(value);
 				break;

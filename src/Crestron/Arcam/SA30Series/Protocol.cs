@@ -91,8 +91,8 @@ namespace Janus.Crestron.Arcam.SA30Series
             instance.AnalogOutCallbackFn = analogFeedbackProc;
             instance.StrOutCallbackFn = stringFeedbackProc;
             instance.StrOutArrayCallbackFn = stringArrayProc;
-            //for now, set limit poll to 1 second
-            instance.limitPoll = 1;
+            // Crestron Home polls only source, volume, mute and power.
+            instance.limitPoll = (int)AVRCS.PollMode.HOME;
             // The port is fixed and only the address comes from the caller.
             instance.CreateTCPConnection(_ipAddress, 50000);
             // This default holds until a "Max Volume" user attribute changes it.
@@ -108,7 +108,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             DBG.d("digitalFeedbackProc - Type : " + type + " - Value : " + value);
             switch (type)
             {
-                case (37):
+                case (ushort)AVRCS.DigitalJoin.ZONE1_MUTE_IS_OFF:
                     if (value == 1)
                     {
                         // _mute is cached because volume feedback must report the mute state along
@@ -117,7 +117,7 @@ namespace Janus.Crestron.Arcam.SA30Series
                         _mute = false;
                     }
                     break;
-                case (36):
+                case (ushort)AVRCS.DigitalJoin.ZONE1_MUTE_IS_ON:
 
                     if (value == 1)
                     {
@@ -125,14 +125,14 @@ namespace Janus.Crestron.Arcam.SA30Series
                         _mute = true;
                     }
                     break;
-                case (2):
+                case (ushort)AVRCS.DigitalJoin.UNIT_IS_ON:
                     if (value == 1)
                         DeConstructPower("ON");
                     break;
-                case (3):
+                case (ushort)AVRCS.DigitalJoin.UNIT_IS_OFF:
                     if (value == 1)
                         DeConstructPower("OFF");                    break;
-                case (1):
+                case (ushort)AVRCS.DigitalJoin.CONNECTED:
                     if (value == 1)
                     {
                         DBG.d("Connected is True");
@@ -160,7 +160,7 @@ namespace Janus.Crestron.Arcam.SA30Series
         {
             switch (type)
             {
-                case (1):
+                case (ushort)AVRCS.AnalogJoin.ZONE1_VOLUME:
                     DeConstructVolume("Z1V" + value);
                     Volume newVolume = new Volume();
                     newVolume.MuteIsOn = _mute;
@@ -177,7 +177,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             {
                 // Type 4 carries the zone 1 source name, prefixed the same way the volume string
                 // is.
-                case (4):
+                case (ushort)AVRCS.SerialJoin.ZONE1_CURRENT_SOURCE:
                     DeConstructInput("Z1I" + value);
 
                     break;
