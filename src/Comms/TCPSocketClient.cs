@@ -159,17 +159,17 @@ namespace Janus.Comms
 		#region Send/Receive
 		public override void SendData(byte[] theData)
 		{
-			int got = 0;
+			int numBytesSent = 0;
 			DBG.d("Attempting synchronous send of " + theData.Length + " bytes");
 			// Throws if called before any connect, because _client is still null.
 			SocketErrorCodes result = _client.SendData(theData, theData.Length);
 			if (result == SocketErrorCodes.SOCKET_OK)
 			{
 				// Success is reported as the full length; on failure zero bytes are reported.
-				got = theData.Length;
+				numBytesSent = theData.Length;
 			}
-			DBG.d("Synchronous sent " + got + " bytes");
-			Raise_TX(this, got);
+			DBG.d("Synchronous sent " + numBytesSent + " bytes");
+			Raise_TX(this, numBytesSent);
 		}
 
 		/// <summary>

@@ -117,18 +117,18 @@ namespace Janus.Comms
 
 		public override void SendData(byte[] theData)
 		{
-			int got = 0;
+			int numBytesSent = 0;
 			SocketErrorCodes result = _client.SendData(theData, theData.Length);
 			if (result == SocketErrorCodes.SOCKET_OK)
 			{
-				got = theData.Length;
+				numBytesSent = theData.Length;
 			}
 			else 
 			{
 				DBG.e ("UDP Error: " + result.ToString ());
 			}
-			DBG.d("Synchronous sent " + got + " bytes");
-			Raise_TX(this, got);
+			DBG.d("Synchronous sent " + numBytesSent + " bytes");
+			Raise_TX(this, numBytesSent);
 		}
 
 		public override void SendDataASync(byte[] theData)

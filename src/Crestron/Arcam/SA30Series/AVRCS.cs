@@ -842,7 +842,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             queueCommand(1, "\x1C", "\xf0", "TRANSPORT REQUEST");
         }
 
-        AsyncTimer _volZone1Timer = new AsyncTimer("VOl_ZONE2");
+        AsyncTimer _volZone1Timer = new AsyncTimer("VOL_ZONE1");
 
         ushort _masterVol1FB;
         private void handleVolumeFB(ushort zone, string data)
@@ -947,9 +947,9 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         private void handleBalanceFB(string bytes)
         {
-            byte len = System.Convert.ToByte(bytes[0]);
+            byte levelByte = System.Convert.ToByte(bytes[0]);
             char lvl = bytes[0];
-            DBG.d(String.Format("handleBalanceFB {0} length {1}", len, bytes.Length));
+            DBG.d(String.Format("handleBalanceFB {0} length {1}", levelByte, bytes.Length));
             ushort levelp = System.Convert.ToUInt16(lvl);
 
             DBG.d("handleBalanceFB: " + levelp);

@@ -409,12 +409,12 @@ namespace Janus.Crestron.Arcam.SA30Series
                 case ("Max Volume"):
                     try
                     {
-                        uint incommingMaxVolume = uint.Parse(attributeValue);
+                        uint incomingMaxVolume = uint.Parse(attributeValue);
                         uint constAttrMax = 20;
                         // The attribute counts up to 20, and the result is 100 minus the shortfall
                         // from 20. For example, 15 gives 100 - 5 = 95, and 20 gives 100. A value
                         // above 20 wraps the uint subtraction.
-                        uint calcMaxVolume = constAttrMax - incommingMaxVolume;
+                        uint calcMaxVolume = constAttrMax - incomingMaxVolume;
                         MaxVolume = 100 - calcMaxVolume;
                     }
                     catch (FormatException)
