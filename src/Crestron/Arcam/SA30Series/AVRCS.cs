@@ -339,22 +339,19 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         private string createCommand(ushort zone, string commandCode, string data)
         {
-            string str = "!" + (char)zone + commandCode + (char)data.Length + data + "\x0D";
-            return str;
+            return "!" + (char)zone + commandCode + (char)data.Length + data + "\x0D";
         }
 
         public void queueCommand(ushort zone, string commandCode, string data, string tag) => queueCommand(zone, commandCode, data, tag, 0);
 
         public void queueCommand(ushort zone, string commandCode, string data, string tag, int priority)
         {
-            string command = createCommand(zone, commandCode, data);
-            sendToQueue(command, tag, priority);
+            sendToQueue(createCommand(zone, commandCode, data), tag, priority);
         }
 
         private void queueRC5Command(ushort zone, string data, string tag)
         {
-            string command = createCommand(zone, "\x08", data);
-            sendToQueue(command, tag, 0);
+            sendToQueue(createCommand(zone, "\x08", data), tag, 0);
         }
 
         public void fnRC5Command(ushort zone, SimplSharpString command)
@@ -377,9 +374,7 @@ namespace Janus.Crestron.Arcam.SA30Series
                 _autoShutdown = mode;
             }
 
-            string tmp = ((char)mode).ToString();
-
-            queueCommand(1, "X", tmp, "AUTO_SHUTDOWN");
+            queueCommand(1, "X", ((char)mode).ToString(), "AUTO_SHUTDOWN");
 
             AnalogOutCallbackFn((ushort)AnalogJoin.AUTO_SHUTDOWN, _autoShutdown);
         }
@@ -391,9 +386,7 @@ namespace Janus.Crestron.Arcam.SA30Series
                 mode = 0;
             }
 
-            string tmp = ((char)mode).ToString();
-
-            queueCommand(1, "a", tmp, "DAC_FILTER");
+            queueCommand(1, "a", ((char)mode).ToString(), "DAC_FILTER");
         }
 
         public void fnGetPresets() // 1 - 48 presets
@@ -407,8 +400,7 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         public void fnRadioPreset(int preset)
         {
-            string tag = "PRESET_RECALL";
-            queueCommand(1, "\x15", ((char)preset).ToString(), tag);
+            queueCommand(1, "\x15", ((char)preset).ToString(), "PRESET_RECALL");
         }
 
         private bool valueCheck(string action, int current, int max, int min, int increment)
@@ -529,7 +521,7 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         public void fnSetVolume(ushort zone, ushort volume)
         {
-            if (valueCheck((int)volume, (int)Volume.MAX, (int)Volume.MIN))
+            if (valueCheck(volume, (int)Volume.MAX, (int)Volume.MIN))
             {
                 string vol = ((char)volume).ToString();
                 _levelRequestPending["VOL" + zone] = true;
@@ -615,7 +607,7 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         public void fnSetBalance(ushort level)
         {
-            if (valueCheck((int)level, (int)Balance.MAX, (int)Balance.MIN))
+            if (valueCheck(level, (int)Balance.MAX, (int)Balance.MIN))
             {
                 string level2 = "";
                 int offsetLevel = level - (int)Balance.OFFSET;
@@ -671,9 +663,7 @@ namespace Janus.Crestron.Arcam.SA30Series
                 _roomEqMode = mode;
             }
 
-            string tmp = ((char)mode).ToString();
-
-            queueCommand(1, "7", tmp, "ROOMEQ");
+            queueCommand(1, "7", ((char)mode).ToString(), "ROOMEQ");
 
             AnalogOutCallbackFn((ushort)AnalogJoin.ROOM_EQ_MODE, _roomEqMode);
             StrOutCallbackFn((ushort)SerialJoin.ROOM_EQ_TXT, (_roomEqMode == 0) ? "OFF" : "EQ" + _roomEqMode);

@@ -275,19 +275,19 @@ namespace Janus.Crestron.Arcam.SA30Series
 
         public override void Mute()
         {
-            instance.fnMute(1, ((global::Crestron.SimplSharp.SimplSharpString)"ZONE 1 MUTE TOGGLE"));
+            instance.fnMute(1, "ZONE 1 MUTE TOGGLE");
         }
 
         public override void MuteOn()
         {
-            Log(String.Format("MuteOn"));
-            instance.fnMute(1, ((global::Crestron.SimplSharp.SimplSharpString)"ZONE 1 MUTE ON"));
+            Log("MuteOn");
+            instance.fnMute(1, "ZONE 1 MUTE ON");
         }
 
         public override void MuteOff()
         {
-            Log(String.Format("MuteOff"));
-            instance.fnMute(1, ((global::Crestron.SimplSharp.SimplSharpString)"ZONE 1 MUTE OFF"));
+            Log("MuteOff");
+            instance.fnMute(1, "ZONE 1 MUTE OFF");
         }
 
         public override void PowerOn()
@@ -484,10 +484,7 @@ namespace Janus.Crestron.Arcam.SA30Series
         {
             // Every response is reported as not valid with empty data. Parsing is done by AVRCS,
             // not by the framework.
-            global::Crestron.RAD.Common.BasicDriver.ValidatedRxData data = new global::Crestron.RAD.Common.BasicDriver.ValidatedRxData(false,
-                                                                                                                        string.Empty);
-
-            return data;
+            return new global::Crestron.RAD.Common.BasicDriver.ValidatedRxData(false, string.Empty);
         }
 
         /// <summary>

@@ -20,8 +20,7 @@ namespace Crestron.RAD.Drivers.AVReceivers
         /// </summary>
         public override ValidatedRxData ValidateResponse(string response, CommonCommandGroupType commandGroup)
         {
-            ValidatedRxData validatedRxData = new ValidatedRxData(false, null);          
-            return validatedRxData;
+            return new ValidatedRxData(false, null);
         }
     }
 }
