@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The SIMPL# module's jobs, through AVRCS as SIMPL+ joins it, against the amplifier stand-in.
+    /// The SIMPL# module's calls, through AVRCS as SIMPL+ joins it, against the amplifier stand-in.
     /// </summary>
     public class AVRCSTests
     {

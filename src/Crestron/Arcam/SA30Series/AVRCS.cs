@@ -201,7 +201,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             {
                 DBG.d("CONNECTED");
 
-                if (!_connected.GetValueOrDefault() && _connected.HasValue || !_connected.HasValue)
+                if (_connected != true)
                 {
                     _connected = true;
                     SendConnStatus("CONNECTED", 1);
@@ -212,7 +212,7 @@ namespace Janus.Crestron.Arcam.SA30Series
             {
                 DBG.d("DISCONNECTED");
 
-                if (_connected.GetValueOrDefault() && _connected.HasValue)
+                if (_connected == true)
                 {
                     _connected = false;
                     SendConnStatus("DISCONNECTED", 0);
